@@ -46,9 +46,12 @@ namespace TerminalInstallClient
                 if (!dirbase.Exists)
                 {
                     dirbase.Create();
-                    var ds = dirbase.GetAccessControl();
-                    ds.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
-                    dirbase.SetAccessControl(ds);
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    {
+                        var ds = dirbase.GetAccessControl();
+                        ds.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+                        dirbase.SetAccessControl(ds);
+                    }
                 }
 
                 var dir = new DirectoryInfo(Path.Combine(dirbase.FullName, CommonTools.JoinString("Valneto", profileName, "_")));

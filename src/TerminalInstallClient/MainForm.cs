@@ -34,6 +34,10 @@ namespace TerminalInstallClient
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             this.AddButton(buttons, "Uložit nastavení", this.SaveSettings);
             this.AddButton(buttons, "Instalovat balíček", this.InstallPackage);
+            this.AddButton(buttons, "Zálohovat soubory", async () => this.Log(await Task.Run(() => CustomFileBackupManager.Backup())));
+            this.AddButton(buttons, "Obnovit soubory", this.RestoreFiles);
+            this.AddButton(buttons, "Zastavit IIS", async () => this.Log(await IISManager.Stop()));
+            this.AddButton(buttons, "Spustit IIS", async () => this.Log(await IISManager.Start()));
 
             this.Controls.Add(this.log);
             this.Controls.Add(buttons);
@@ -119,6 +123,14 @@ namespace TerminalInstallClient
                 await AppCore.SaveBinaryAppPackage(File.ReadAllBytes(dialog.FileName));
                 await AppCore.ExtractDownloadedAppPackage(new ValnetoConfig().AppPath);
                 this.Log("Balíček nainstalován");
+            }
+        }
+
+        private async Task RestoreFiles()
+        {
+            if (AppCore.ShowQuestion("Soubory aplikace budou přepsány zálohou. Pokračovat?"))
+            {
+                this.Log(await Task.Run(() => CustomFileBackupManager.Restore()));
             }
         }
     }

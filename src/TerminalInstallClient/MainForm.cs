@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
@@ -34,6 +36,9 @@ namespace TerminalInstallClient
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             this.AddButton(buttons, "Uložit nastavení", this.SaveSettings);
             this.AddButton(buttons, "Instalovat balíček", this.InstallPackage);
+            this.AddButton(buttons, "Test připojení", this.TestConnection);
+            this.AddButton(buttons, "Spustit SQL skript", this.RunSqlScript);
+            this.AddButton(buttons, "Nastavit licenci", this.SetLicense);
             this.AddButton(buttons, "Zálohovat soubory", async () => this.Log(await Task.Run(() => CustomFileBackupManager.Backup())));
             this.AddButton(buttons, "Obnovit soubory", this.RestoreFiles);
             this.AddButton(buttons, "Zastavit IIS", async () => this.Log(await IISManager.Stop()));
@@ -132,6 +137,83 @@ namespace TerminalInstallClient
             {
                 this.Log(await Task.Run(() => CustomFileBackupManager.Restore()));
             }
+        }
+
+        private static SqlConnection Opened(SqlConnection connection, string error)
+        {
+            if (connection.State != ConnectionState.Open)
+            {
+                throw new Exception(error);
+            }
+            return connection;
+        }
+
+        private async Task TestConnection()
+        {
+            AppCore.CloseConnection(Opened(await AppCore.GetConnectionNoDatabase(), "Nelze se připojit k databázovému serveru."));
+            this.Log("Připojení k databázovému serveru v pořádku");
+            var connection = Opened(await AppCore.GetConnection(), "Nelze otevřít databázi.");
+            try
+            {
+                this.Log("Připojení k databázi v pořádku");
+                var pohodaName = await AppCore.PohodaDatabaseName(connection);
+                var pohodaIsSql = await AppCore.PohodaDatabaseIsSql(connection);
+                this.Log("Databáze Pohoda: " + pohodaName + (pohodaIsSql ? " (SQL)" : string.Empty));
+                this.Log("Externí pozice: " + (await AppCore.ExternalPositionsEnabled(connection) ? "ano" : "ne"));
+                if (pohodaIsSql)
+                {
+                    var pohoda = await AppCore.GetConnection(pohodaName);
+                    this.Log("Připojení k databázi Pohoda: " + (pohoda.State == ConnectionState.Open ? "v pořádku" : "selhalo"));
+                    AppCore.CloseConnection(pohoda);
+                }
+            }
+            finally
+            {
+                AppCore.CloseConnection(connection);
+            }
+        }
+
+        private async Task RunSqlScript()
+        {
+            using (var dialog = new OpenFileDialog { Filter = "SQL (*.sql)|*.sql|*.*|*.*" })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK)
+                {
+                    return;
+                }
+
+                var connection = Opened(await AppCore.GetConnection(), "Nelze otevřít databázi.");
+                try
+                {
+                    var errors = await AppCore.ExecuteBatchNonQuery(File.ReadAllText(dialog.FileName), connection);
+                    this.Log(string.IsNullOrEmpty(errors) ? "Skript proveden bez chyb" : "Chyby skriptu:" + Environment.NewLine + errors);
+                }
+                finally
+                {
+                    AppCore.CloseConnection(connection);
+                }
+            }
+        }
+
+        private async Task SetLicense()
+        {
+            var info = LicenseKey.ReadLicenseKey(this.licenseKey.Text);
+            if (string.IsNullOrEmpty(info.LicenseKey))
+            {
+                AppCore.ShowWarning("Licenční klíč je neplatný.");
+                return;
+            }
+
+            var connection = Opened(await AppCore.GetConnection(), "Nelze otevřít databázi.");
+            try
+            {
+                await AppCore.SetLicenseKey(info, connection);
+            }
+            finally
+            {
+                AppCore.CloseConnection(connection);
+            }
+            this.Log(string.Format("Licence nastavena: IČ {0}, platnost do {1:d}, servis do {2}, počet terminálů {3}", info.IdentificationNumber, info.ValidTo, info.ServiceTo, info.MaxTerminalCount));
         }
     }
 }

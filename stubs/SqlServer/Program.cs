@@ -238,7 +238,7 @@ class Session
             while (reader.NextResult());
             reply.Done(0x10, Math.Max(reader.RecordsAffected, 0));
         }
-        catch (SqliteException ex)
+        catch (Exception ex)
         {
             reply = new Reply().Error(50000, 16, ex.Message).Done(0x02, 0);
         }

@@ -16,9 +16,14 @@ namespace TerminalInstallClient
                 info.CreateNoWindow = true;
                 info.WindowStyle = ProcessWindowStyle.Hidden;
                 info.UseShellExecute = false;
-                Process.Start(info);
-
-                await Task.Delay(3000);
+                using (Process process = Process.Start(info))
+                {
+                    await Task.Run(() => process.WaitForExit());
+                    if (process.ExitCode != 0)
+                    {
+                        return "Zastavení IIS selhalo (kód " + process.ExitCode + ")";
+                    }
+                }
                 return "IIS zastaveno";
             }
             catch (Exception ex)
@@ -37,9 +42,14 @@ namespace TerminalInstallClient
                 info.CreateNoWindow = true;
                 info.WindowStyle = ProcessWindowStyle.Hidden;
                 info.UseShellExecute = false;
-                Process.Start(info);
-
-                await Task.Delay(3000);
+                using (Process process = Process.Start(info))
+                {
+                    await Task.Run(() => process.WaitForExit());
+                    if (process.ExitCode != 0)
+                    {
+                        return "Spuštění IIS selhalo (kód " + process.ExitCode + ")";
+                    }
+                }
                 return "IIS spuštěno";
             }
             catch (Exception ex)

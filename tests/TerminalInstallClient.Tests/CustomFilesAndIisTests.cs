@@ -34,6 +34,7 @@ namespace TerminalInstallClient.Tests
 
             Assert.Equal("IIS zastaveno", await IISManager.Stop());
             Assert.Equal("stopped", File.ReadAllText(state).Trim());
+            Assert.Equal("Zastavení IIS selhalo (kód 2)", await IISManager.Stop());
             Assert.Equal("IIS spuštěno", await IISManager.Start());
             Assert.Equal("started", File.ReadAllText(state).Trim());
         }

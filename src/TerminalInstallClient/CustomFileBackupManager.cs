@@ -95,12 +95,7 @@ namespace TerminalInstallClient
                 foreach (FileInfo fiFile in sourceDir.GetFiles())
                 {
                     string newPath = Path.Combine(targetDir.FullName, fiFile.Name);
-
-                    try
-                    {
-                        fiFile.CopyTo(newPath, true);
-                    }
-                    catch { }
+                    fiFile.CopyTo(newPath, true);
                 }
             }
         }

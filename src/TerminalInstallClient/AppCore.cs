@@ -234,16 +234,18 @@ namespace TerminalInstallClient
             {
                 f.Delete();
             }
-            var fs = new FileStream(AppPackagePath, FileMode.Create, FileAccess.Write);
-            await fs.WriteAsync(data, 0, data.Length);
-            fs.Close();
+            using (var fs = new FileStream(AppPackagePath, FileMode.Create, FileAccess.Write))
+            {
+                await fs.WriteAsync(data, 0, data.Length);
+            }
         }
 
         public static async Task ExtractDownloadedAppPackage(string targetPath)
         {
+            ZipStorer zip = null;
             try
             {
-                var zip = ZipStorer.Open(AppPackagePath, FileAccess.Read);
+                zip = ZipStorer.Open(AppPackagePath, FileAccess.Read);
                 var dir = zip.ReadCentralDir();
                 foreach (var entry in dir)
                 {
@@ -258,11 +260,17 @@ namespace TerminalInstallClient
                         zip.ExtractFile(entry, path);
                     });
                 }
-                zip.Close();
             }
             catch (InvalidDataException)
             {
                 throw new Exception("Error: Invalid or not supported Zip file.");
+            }
+            finally
+            {
+                if (zip != null)
+                {
+                    zip.Close();
+                }
             }
         }
 

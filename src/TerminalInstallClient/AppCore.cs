@@ -213,9 +213,9 @@ namespace TerminalInstallClient
                             await cmd.ExecuteNonQueryAsync();
                         }
                     }
-                    catch (Exception Ex)
+                    catch (Exception ex)
                     {
-                        errors += Ex.Message + Environment.NewLine;
+                        errors += ex.Message + Environment.NewLine;
                     }
                 }
                 else

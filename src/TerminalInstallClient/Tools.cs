@@ -11,7 +11,7 @@ namespace TerminalInstallClient
         {
             s = s.Replace("<div>", "");
             s = s.Replace("</div>", Environment.NewLine);
-            return s ;
+            return s;
         }
     }
 }
